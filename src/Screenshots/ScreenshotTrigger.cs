@@ -1,0 +1,10 @@
+namespace Sytabex.Screenshots;
+
+/// <summary>
+/// Trade moment that triggers a screenshot.
+/// </summary>
+internal enum ScreenshotTrigger
+{
+    Entry,
+    Exit,
+}
