@@ -678,7 +678,7 @@ namespace Sytabex
                     DebugLog,
                     message => LoggerHelper.LogInfo(this, "Sytabex {0}", message),
                     message => LoggerHelper.LogWarn(this, "Sytabex {0}", message),
-                    migrationTimestamp: now);
+                    sessionStartedAtUtcMs: now);
                 _syncStatus.TransitionTo(StatusState.Initializing);
                 // Forces a full order snapshot on the next tick because the order tracker may hold
                 // projections from the previous session.
@@ -1325,7 +1325,7 @@ namespace Sytabex
                 return;
             }
 
-            if (result == SendResult.Success)
+            if (result == SendResult.Created)
             {
                 _lastAnnouncedSourceAccountId = sourceAccountId;
                 DebugLog($"Announced broker account ({reason}): sourceAccountId={sourceAccountId}");
@@ -1467,7 +1467,7 @@ namespace Sytabex
             }
         }
 
-        private void TradingManagerOnPortfolioSelected(Portfolio _)
+        private void TradingManagerOnPortfolioSelected(Portfolio portfolio)
         {
             RefreshScopeContextIfChanged("portfolio selected");
             if (_lifetimeInitialized)
@@ -1476,7 +1476,7 @@ namespace Sytabex
             }
         }
 
-        private void TradingManagerOnPortfolioChanged(Portfolio _)
+        private void TradingManagerOnPortfolioChanged(Portfolio portfolio)
         {
             RefreshScopeContextIfChanged("portfolio changed");
             if (_lifetimeInitialized)
@@ -2545,6 +2545,28 @@ namespace Sytabex
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// A refused change keeps the field but still raises the change, so the settings grid
+        /// shows the old value again.
+        /// </summary>
+        private void SetProperty<T>(ref T field, T value, Action? onChanged, Func<T, bool>? canApply, string propertyName)
+        {
+            if (EqualityComparer<T>.Default.Equals(field, value))
+            {
+                return;
+            }
+
+            if (canApply is not null && !canApply(value))
+            {
+                RaisePropertyChanged(propertyName);
+                return;
+            }
+
+            field = value;
+            RaisePropertyChanged(propertyName);
+            onChanged?.Invoke();
         }
 
         private bool CanIngestSyncData()

@@ -47,7 +47,7 @@ internal static class ScopeResolver
 
         // In portfolio-wide scope any symbol of the selected account matches, including a missing
         // one.
-        if (scope.InstrumentScope == InstrumentScope.PortfolioAll)
+        if (scope.InstrumentScope == InstrumentScope.AllInstruments)
         {
             return true;
         }
@@ -73,7 +73,7 @@ internal static class ScopeResolver
             return false;
         }
 
-        if (scope.InstrumentScope == InstrumentScope.PortfolioAll)
+        if (scope.InstrumentScope == InstrumentScope.AllInstruments)
         {
             return true;
         }
@@ -102,7 +102,7 @@ internal static class ScopeResolver
             return false;
         }
 
-        if (scope.InstrumentScope == InstrumentScope.PortfolioAll)
+        if (scope.InstrumentScope == InstrumentScope.AllInstruments)
         {
             return true;
         }
@@ -128,7 +128,7 @@ internal static class ScopeResolver
             return false;
         }
 
-        if (scope.InstrumentScope == InstrumentScope.PortfolioAll)
+        if (scope.InstrumentScope == InstrumentScope.AllInstruments)
         {
             return true;
         }
