@@ -174,6 +174,10 @@ public sealed class SytabexApiClient : IDisposable
 
             return MapResponse(response, body);
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
+        }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
             _debugLog?.Invoke("HTTP executions request timed out");
@@ -215,6 +219,10 @@ public sealed class SytabexApiClient : IDisposable
             _debugLog?.Invoke($"HTTP levels response {(int)response.StatusCode}: {body}");
 
             return MapLevelsResponse(response, body);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {

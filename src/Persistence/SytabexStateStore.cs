@@ -17,6 +17,7 @@ internal sealed class SytabexStateStore : IDisposable
     private readonly string _path;
     private readonly object _lock = new();
     private readonly StateDocument _state;
+    private bool _disposed;
 
     public SytabexStateStore(string path)
     {
@@ -446,15 +447,20 @@ internal sealed class SytabexStateStore : IDisposable
     }
 
     /// <summary>
-    /// Every change is already on disk and no file handle stays open, so there is nothing to
-    /// release.
+    /// Every change is already on disk; after Dispose nothing is written any more, so a late
+    /// call from a stopped session cannot bring back files that a reset has deleted.
     /// </summary>
     public void Dispose()
     {
+        lock (_lock)
+            _disposed = true;
     }
 
     private void Save()
     {
+        if (_disposed)
+            return;
+
         var tempPath = _path + ".tmp";
         File.WriteAllText(tempPath, JsonSerializer.Serialize(_state));
         File.Move(tempPath, _path, overwrite: true);
