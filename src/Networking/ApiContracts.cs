@@ -56,7 +56,7 @@ internal sealed class ErrorResponse
 /// 200 body of POST executions. Effect is "reversal" when the fill closed one trade and opened
 /// another (then ClosedTradeId and OpenedTradeId are set).
 /// </summary>
-internal sealed class ExecutionApiResponse
+internal class ExecutionApiResponse
 {
     public bool? Ok { get; set; }
     public string? Status { get; set; }
@@ -72,16 +72,10 @@ internal sealed class ExecutionApiResponse
 /// What SendExecutionAsync hands the drainers: the mapped result plus the trade ids of an
 /// accepted fill.
 /// </summary>
-internal sealed class ExecutionAcceptedResponse
+internal sealed class ExecutionAcceptedResponse : ExecutionApiResponse
 {
     public SendResult Result { get; set; }
     public string? ErrorMessage { get; set; }
-    public string? TradeId { get; set; }
-    public string? Effect { get; set; }
-    public string? ClosedTradeId { get; set; }
-    public string? ClosedExecutionId { get; set; }
-    public string? OpenedTradeId { get; set; }
-    public string? OpenedExecutionId { get; set; }
 
     // A duplicate is as good as created: the service already holds the fill.
     public bool IsAccepted => Result is SendResult.Created or SendResult.Duplicate;
