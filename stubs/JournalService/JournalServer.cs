@@ -160,10 +160,8 @@ public sealed class JournalServer : IAsyncDisposable
 
     private Reply PostExecution(string key, JsonObject body, HttpContext ctx)
     {
-        var missing = new[] { "source", "mode", "executionId", "symbol", "side" }.FirstOrDefault(name => Text(body, name) is null)
-            ?? new[] { "quantity", "price", "executedAt" }.FirstOrDefault(name => Number(body, name) is null);
-        if (missing is not null)
-            return Fail(400, "Missing or mistyped field " + missing);
+        if (Missing(body, ["source", "mode", "executionId", "symbol", "side"], ["quantity", "price", "executedAt"]) is { } missing)
+            return missing;
         if (Route(key, body, out var account) is { } denied)
             return denied;
 
@@ -271,10 +269,8 @@ public sealed class JournalServer : IAsyncDisposable
 
     private Reply UploadUrl(string key, JsonObject body, HttpContext ctx)
     {
-        var missing = new[] { "tradeId", "filename", "contentType" }.FirstOrDefault(name => Text(body, name) is null)
-            ?? (Number(body, "size") is null ? "size" : null);
-        if (missing is not null)
-            return Fail(400, "Missing or mistyped field " + missing);
+        if (Missing(body, ["tradeId", "filename", "contentType"], ["size"]) is { } missing)
+            return missing;
         var tradeId = Text(body, "tradeId")!;
         if (Number(body, "size") <= 0)
             return Fail(422, "size must be positive");
@@ -292,10 +288,8 @@ public sealed class JournalServer : IAsyncDisposable
 
     private Reply RecordScreenshot(string key, JsonObject body, HttpContext ctx)
     {
-        var missing = new[] { "tradeId", "uploadId", "blobPath", "filename", "contentType" }.FirstOrDefault(name => Text(body, name) is null)
-            ?? (Number(body, "size") is null ? "size" : null);
-        if (missing is not null)
-            return Fail(400, "Missing or mistyped field " + missing);
+        if (Missing(body, ["tradeId", "uploadId", "blobPath", "filename", "contentType"], ["size"]) is { } missing)
+            return missing;
         var uploadId = Text(body, "uploadId")!;
         if (!_uploads.TryGetValue(uploadId, out var upload)
             || upload.Key != key
@@ -352,6 +346,16 @@ public sealed class JournalServer : IAsyncDisposable
         outcome.OpenedTradeId,
         outcome.OpenedExecutionId,
     }, line);
+
+    /// <summary>
+    /// A 400 naming the first text or number field that is absent or of the wrong type, else null.
+    /// </summary>
+    private static Reply? Missing(JsonObject body, string[] texts, string[] numbers)
+    {
+        var missing = texts.FirstOrDefault(name => Text(body, name) is null)
+            ?? numbers.FirstOrDefault(name => Number(body, name) is null);
+        return missing is null ? null : Fail(400, "Missing or mistyped field " + missing);
+    }
 
     private static Reply Fail(int status, string message) => new(status, new { ok = false, message }, $"-> {status} {message}");
 
