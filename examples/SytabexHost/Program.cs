@@ -18,6 +18,8 @@ Directory.CreateDirectory(dataPath);
 var tradingManager = new TradingManager();
 var statistics = new TradingStatisticsProvider();
 var orders = new Dictionary<string, Order>(StringComparer.OrdinalIgnoreCase);
+// Fill ids start with the run's start time, so no run repeats another's, as the platform never does.
+var runStamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 var tradeCount = 0;
 
 var indicator = new SytabexIndicator
@@ -74,12 +76,12 @@ void Run(string[] words, string text)
         case "security" when words.Length == 2:
             tradingManager.SelectSecurity(new Security { SecurityId = words[1], Instrument = words[1] });
             break;
-        case "trade" when words.Length == 6:
+        case "trade" when words.Length == 6 || words.Length == 7 && words[6].Equals("history", StringComparison.OrdinalIgnoreCase):
             // A new fill reaches both the trading statistics and the chart callback, as in the
-            // platform.
+            // platform; one the live feed missed reaches the history only.
             var trade = new MyTrade
             {
-                Id = "F" + ++tradeCount,
+                Id = $"F{runStamp}-{++tradeCount}",
                 AccountID = words[1],
                 SecurityId = words[2],
                 Security = new Security { SecurityId = words[2], Instrument = words[2] },
@@ -89,8 +91,19 @@ void Run(string[] words, string text)
                 Time = DateTime.UtcNow,
                 IsNew = true
             };
-            statistics.AddMyTrade(trade);
-            indicator.RaiseNewMyTrade(trade);
+            var live = words.Length == 6;
+            statistics.AddMyTrade(trade, live);
+            if (live)
+            {
+                indicator.RaiseNewMyTrade(trade);
+            }
+
+            break;
+        case "crosstrading" when words.Length == 2:
+            indicator.CrossTradingContext.Switch(words[1].Equals("off", StringComparison.OrdinalIgnoreCase) ? null : words[1]);
+            break;
+        case "rebuild":
+            statistics.Rebuild();
             break;
         case "order" when words.Length == 10:
             ApplyOrder(words);

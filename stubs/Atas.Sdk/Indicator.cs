@@ -1,5 +1,5 @@
-// Stand-in for the trading platform's SDK: the chart indicator base class, written from the
-// plug-in's calls only.
+// Stand-in for the trading platform's SDK: the chart indicator base class and its cross-trading
+// context, written from the plug-in's calls only.
 using System.ComponentModel;
 using ATAS.DataFeedsCore;
 using ATAS.DataFeedsCore.Statistics;
@@ -18,6 +18,7 @@ namespace ATAS.Indicators
     /// indicator.Start(barCount: 1);                        // added to a chart: OnInitialize, then OnCalculate per bar
     /// indicator.RaiseNewMyTrade(trade);                    // chart callbacks
     /// indicator.RaiseNewOrder(order); indicator.RaiseOrderChanged(order); indicator.RaisePositionChanged(position);
+    /// indicator.CrossTradingContext.Switch("NQ");          // the chart trades NQ; Switch(null) turns it off
     /// indicator.Render(context);                           // one frame into a RenderContext
     /// indicator.Dispose();                                 // removed from the chart: timers stop
     /// </code>
@@ -46,6 +47,8 @@ namespace ATAS.Indicators
         public object? PropertiesEditor { get; set; }
 
         public bool EnableCustomDrawing { get; set; }
+
+        public CrossTradingContext CrossTradingContext { get; } = new();
 
         // Host side: what the platform does with an indicator.
 
@@ -148,6 +151,29 @@ namespace ATAS.Indicators
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
         protected void SubscribeToDrawingEvents(DrawingLayouts layouts) => _drawingLayouts |= layouts;
+    }
+
+    /// <summary>
+    /// The instrument traded from this chart in place of the chart's own; the host switches it.
+    /// </summary>
+    public sealed class CrossTradingContext
+    {
+        public event EventHandler? CrossTradingInstrumentChanged;
+
+        public bool IsCrossTradingActive { get; private set; }
+
+        public string? CurrentCrossTradingDisplayName { get; private set; }
+
+        /// <summary>
+        /// Host side: trades the named instrument from the chart, or with null turns cross-trading
+        /// off, then raises CrossTradingInstrumentChanged.
+        /// </summary>
+        public void Switch(string? displayName)
+        {
+            IsCrossTradingActive = displayName is not null;
+            CurrentCrossTradingDisplayName = displayName;
+            CrossTradingInstrumentChanged?.Invoke(this, EventArgs.Empty);
+        }
     }
 
     public sealed class PlatformSettings

@@ -101,12 +101,13 @@ namespace ATAS.DataFeedsCore.Statistics
 
     public sealed class TradingStatistics : ITradingStatistics
     {
-        public TradingStatistics(IEnumerable<MyTrade>? myTrades = null)
+        public TradingStatistics(IEnumerable<MyTrade>? myTrades = null, IEnumerable<Order>? orders = null)
         {
             MyTrades = new MutableEnumerable<MyTrade>(myTrades);
+            Orders = new MutableEnumerable<Order>(orders);
         }
 
-        public MutableEnumerable<Order> Orders { get; } = new();
+        public MutableEnumerable<Order> Orders { get; }
 
         public MutableEnumerable<MyTrade> MyTrades { get; }
 
@@ -118,13 +119,15 @@ namespace ATAS.DataFeedsCore.Statistics
     /// <summary>
     /// The host creates it and feeds it: orders through Realtime.Orders (Add, Change, Remove,
     /// Clear), fills through AddMyTrade (kept in the history too) and Realtime.MyTrades for the
-    /// rest.
+    /// rest. Rebuild replaces Realtime.
     /// </summary>
     public sealed class TradingStatisticsProvider : ITradingStatisticsProvider
     {
         private readonly List<MyTrade> _history = new();
 
-        public TradingStatistics Realtime { get; } = new();
+        public event Action? StatisticsRebuilt;
+
+        public TradingStatistics Realtime { get; private set; } = new();
 
         ITradingStatistics ITradingStatisticsProvider.Realtime => Realtime;
 
@@ -138,6 +141,16 @@ namespace ATAS.DataFeedsCore.Statistics
                 _history.Add(trade);
             if (realtime)
                 Realtime.MyTrades.Add(trade);
+        }
+
+        /// <summary>
+        /// Host side: hands out new realtime collections holding the same orders and fills, then
+        /// raises StatisticsRebuilt.
+        /// </summary>
+        public void Rebuild()
+        {
+            Realtime = new TradingStatistics(Realtime.MyTrades, Realtime.Orders);
+            StatisticsRebuilt?.Invoke();
         }
 
         public Task<ITradingStatistics> LoadHistoryAsync(

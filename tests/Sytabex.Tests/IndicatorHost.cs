@@ -71,17 +71,20 @@ internal sealed class IndicatorHost : IAsyncDisposable
     /// </summary>
     public MyTrade Fill(string symbol, OrderDirections side, decimal price, bool live = true)
     {
-        var trade = new MyTrade
-        {
-            Id = "F" + ++_fills, AccountID = Broker, SecurityId = symbol,
-            Security = new Security { SecurityId = symbol, Instrument = symbol },
-            OrderDirection = side, Volume = 1m, Price = price, Time = DateTime.UtcNow, IsNew = true
-        };
+        var trade = NewTrade(symbol, side, price);
         Statistics.AddMyTrade(trade, live);
         if (live)
             Indicator.RaiseNewMyTrade(trade);
         return trade;
     }
+
+    /// <summary>A fill of one lot on the broker account, made now and not yet handed to anyone.</summary>
+    public MyTrade NewTrade(string symbol, OrderDirections side, decimal price) => new()
+    {
+        Id = "F" + ++_fills, AccountID = Broker, SecurityId = symbol,
+        Security = new Security { SecurityId = symbol, Instrument = symbol },
+        OrderDirection = side, Volume = 1m, Price = price, Time = DateTime.UtcNow, IsNew = true
+    };
 
     /// <summary>A working sell stop of one lot on ES.</summary>
     public Order PlaceStop(string id, decimal trigger)

@@ -114,6 +114,35 @@ public sealed class IndicatorJobTests
     }
 
     [Fact]
+    public async Task Chart_only_scope_counts_the_cross_traded_instruments_fills_as_the_charts()
+    {
+        await using var host = await Start(("ApiKey", "key-1"), ("AccountId", "J-1"), ("InstrumentScope", InstrumentScope.ChartOnly));
+        await host.WaitUntil(() => host.Render().Contains(Connected));
+
+        // Skipped live on the ES chart; the switch to NQ widens the scope at once and brings the
+        // fill in from the realtime snapshot.
+        host.Fill("NQ", OrderDirections.Buy, 18001m);
+        host.Indicator.CrossTradingContext.Switch("NQ");
+        Assert.Contains("NQ", ((SyncScopeSnapshot)host.Field("_currentScope")!).ChartScopeSymbols);
+        await host.WaitUntil(() => host.Count("J-1 NQ buy 1@18001 -> created trade T-1 (open)") == 1);
+    }
+
+    [Fact]
+    public async Task After_a_statistics_rebuild_the_new_realtime_fills_are_sent_and_the_old_ones_not_again()
+    {
+        await using var host = await Start(("ApiKey", "key-1"), ("AccountId", "J-1"));
+        await host.WaitUntil(() => host.Render().Contains(Connected));
+        host.Fill("ES", OrderDirections.Buy, 5001m);
+        await host.WaitUntil(() => host.Count(Executions) == 1);
+
+        // The new collections hold the first fill again; the second fill reaches them alone.
+        host.Statistics.Rebuild();
+        host.Statistics.Realtime.MyTrades.Add(host.NewTrade("ES", OrderDirections.Sell, 5003m));
+        await host.WaitUntil(() => host.Count("J-1 ES sell 1@5003 -> created trade T-1 (close)") == 1 && !host.Store!.HasPendingItems());
+        Assert.Equal(2, host.Count(Executions));
+    }
+
+    [Fact]
     public async Task A_stop_is_sent_active_after_its_fill_and_canceled_when_the_position_goes_flat()
     {
         await using var host = await Start(("ApiKey", "key-1"), ("AccountId", "J-1"));
