@@ -34,20 +34,26 @@ namespace ATAS.Indicators
 
         public event PropertyChangedEventHandler? PropertyChanged;
 
+        [Browsable(false)]
         public TradingManager? TradingManager { get; set; }
 
+        [Browsable(false)]
         public ITradingStatisticsProvider? TradingStatisticsProvider { get; set; }
 
+        [Browsable(false)]
         public PlatformSettings? PlatformSettings { get; set; }
 
         /// <summary>
         /// The settings grid showing this indicator, if any; the plug-in calls its public Refresh()
         /// by reflection, so a host may set any object that has one.
         /// </summary>
+        [Browsable(false)]
         public object? PropertiesEditor { get; set; }
 
+        [Browsable(false)]
         public bool EnableCustomDrawing { get; set; }
 
+        [Browsable(false)]
         public CrossTradingContext CrossTradingContext { get; } = new();
 
         // Host side: what the platform does with an indicator.
