@@ -185,7 +185,7 @@ internal sealed class LevelOutboxDrainer
             case SendResult.RateLimited:
             case SendResult.ServerError:
             case SendResult.NetworkError:
-                _stateStore.RequeueLevelEvents(eventIds, 1, retryAt, errorMessage ?? result.ToString());
+                _stateStore.RequeueLevelEvents(eventIds, batch.Max(item => item.AttemptCount) + 1, retryAt, errorMessage ?? result.ToString());
                 _status.RecordError(errorMessage ?? result.ToString());
                 if (_status.State == StatusState.Connected)
                     _status.TransitionTo(StatusState.NetworkError, errorMessage);
@@ -193,7 +193,7 @@ internal sealed class LevelOutboxDrainer
 
             // Unknown outcomes are treated like transient errors so nothing is lost.
             default:
-                _stateStore.RequeueLevelEvents(eventIds, 1, retryAt, errorMessage ?? result.ToString());
+                _stateStore.RequeueLevelEvents(eventIds, batch.Max(item => item.AttemptCount) + 1, retryAt, errorMessage ?? result.ToString());
                 _status.RecordError(errorMessage ?? result.ToString());
                 if (_status.State == StatusState.Connected)
                     _status.TransitionTo(StatusState.NetworkError, errorMessage);

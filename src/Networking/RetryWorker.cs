@@ -8,8 +8,8 @@ namespace Sytabex.Networking;
 
 /// <summary>
 /// Sends one queued execution per tick and routes the outcome: retryable failures go back on the
-/// queue with a later due time, auth failures feed the circuit breaker, and 400/422 outcomes are
-/// logged and not re-enqueued.
+/// queue with a later due time, auth failures feed the circuit breaker and go back on the queue too,
+/// and 400/422 outcomes are logged and not re-enqueued.
 /// </summary>
 public sealed class RetryWorker
 {
@@ -106,6 +106,9 @@ public sealed class RetryWorker
 
             case SendResult.Unauthorized:
             case SendResult.Forbidden:
+                item.AttemptCount++;
+                item.NextAttemptUtc = DateTime.UtcNow + GetBackoff(item.AttemptCount);
+                _queue.Enqueue(item);
                 _circuitBreaker.RecordAuthFailure();
                 _status.TransitionTo(StatusState.AuthError, errorMessage);
                 if (_circuitBreaker.IsTripped)

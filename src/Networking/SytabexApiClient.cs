@@ -17,6 +17,7 @@ namespace Sytabex.Networking;
 public sealed class SytabexApiClient : IDisposable
 {
     private readonly HttpClient _http;
+    private Uri? _baseAddress;
     private Action<string>? _debugLog;
 
     public SytabexApiClient()
@@ -36,9 +37,10 @@ public sealed class SytabexApiClient : IDisposable
     public void Configure(string baseUrl, string apiKey)
     {
         // Forces exactly one trailing slash; without it a base path's last segment would be
-        // replaced by relative paths like "executions".
+        // replaced by relative paths like "executions". The base is kept in a field because
+        // HttpClient.BaseAddress cannot change once a request has been sent.
         var normalizedBase = baseUrl.TrimEnd('/') + "/";
-        _http.BaseAddress = new Uri(normalizedBase);
+        _baseAddress = new Uri(normalizedBase);
         // Changes the default headers of a shared HttpClient, so calls in flight at the same time
         // may use either the old or the new key.
         _http.DefaultRequestHeaders.Authorization =
@@ -57,7 +59,7 @@ public sealed class SytabexApiClient : IDisposable
         try
         {
             _debugLog?.Invoke("HTTP GET health");
-            var response = await _http.GetAsync("health", ct);
+            var response = await _http.GetAsync(new Uri(_baseAddress!, "health"), ct);
             var body = await response.Content.ReadAsStringAsync(ct);
             _debugLog?.Invoke($"HTTP health response {(int)response.StatusCode}: {body}");
 
@@ -75,6 +77,10 @@ public sealed class SytabexApiClient : IDisposable
                 return (false, "Unexpected response", 200);
 
             return (true, null, 200);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
@@ -98,7 +104,7 @@ public sealed class SytabexApiClient : IDisposable
         try
         {
             _debugLog?.Invoke("HTTP GET accounts");
-            var response = await _http.GetAsync("accounts", ct);
+            var response = await _http.GetAsync(new Uri(_baseAddress!, "accounts"), ct);
             var body = await response.Content.ReadAsStringAsync(ct);
             _debugLog?.Invoke($"HTTP accounts response {(int)response.StatusCode}: {body}");
 
@@ -168,7 +174,7 @@ public sealed class SytabexApiClient : IDisposable
             // The full payload is logged whenever a debug logger is set.
             _debugLog?.Invoke("HTTP POST executions payload: " + payloadJson);
             using var content = new StringContent(payloadJson, Encoding.UTF8, "application/json");
-            var response = await _http.PostAsync("executions", content, ct);
+            var response = await _http.PostAsync(new Uri(_baseAddress!, "executions"), content, ct);
             var body = await response.Content.ReadAsStringAsync(ct);
             _debugLog?.Invoke($"HTTP executions response {(int)response.StatusCode}: {body}");
 
@@ -214,7 +220,7 @@ public sealed class SytabexApiClient : IDisposable
         {
             _debugLog?.Invoke("HTTP POST levels payload: " + payloadJson);
             using var content = new StringContent(payloadJson, Encoding.UTF8, "application/json");
-            var response = await _http.PostAsync("levels", content, ct);
+            var response = await _http.PostAsync(new Uri(_baseAddress!, "levels"), content, ct);
             var body = await response.Content.ReadAsStringAsync(ct);
             _debugLog?.Invoke($"HTTP levels response {(int)response.StatusCode}: {body}");
 
@@ -248,7 +254,7 @@ public sealed class SytabexApiClient : IDisposable
         {
             _debugLog?.Invoke("HTTP POST broker-accounts/announce payload: " + payloadJson);
             using var content = new StringContent(payloadJson, Encoding.UTF8, "application/json");
-            var response = await _http.PostAsync("broker-accounts/announce", content, ct);
+            var response = await _http.PostAsync(new Uri(_baseAddress!, "broker-accounts/announce"), content, ct);
             var body = await response.Content.ReadAsStringAsync(ct);
             _debugLog?.Invoke($"HTTP broker-accounts/announce response {(int)response.StatusCode}: {body}");
 
@@ -259,6 +265,10 @@ public sealed class SytabexApiClient : IDisposable
                 return (SendResult.Created, null);
 
             return MapErrorResponse(response, body);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
@@ -293,7 +303,7 @@ public sealed class SytabexApiClient : IDisposable
             var payload = JsonSerializer.Serialize(request, ApiJson.Options);
             _debugLog?.Invoke("HTTP POST screenshots/upload-url payload: " + payload);
             using var content = new StringContent(payload, Encoding.UTF8, "application/json");
-            var response = await _http.PostAsync("screenshots/upload-url", content, ct);
+            var response = await _http.PostAsync(new Uri(_baseAddress!, "screenshots/upload-url"), content, ct);
             var body = await response.Content.ReadAsStringAsync(ct);
             _debugLog?.Invoke($"HTTP screenshots/upload-url response {(int)response.StatusCode}: {body}");
 
@@ -316,6 +326,10 @@ public sealed class SytabexApiClient : IDisposable
 
             var (errResult, errMsg) = MapErrorResponse(response, body);
             return (null, errResult, errMsg);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
@@ -358,7 +372,7 @@ public sealed class SytabexApiClient : IDisposable
             var payload = JsonSerializer.Serialize(request, ApiJson.Options);
             _debugLog?.Invoke("HTTP POST screenshots/record payload: " + payload);
             using var content = new StringContent(payload, Encoding.UTF8, "application/json");
-            var response = await _http.PostAsync("screenshots/record", content, ct);
+            var response = await _http.PostAsync(new Uri(_baseAddress!, "screenshots/record"), content, ct);
             var body = await response.Content.ReadAsStringAsync(ct);
             _debugLog?.Invoke($"HTTP screenshots/record response {(int)response.StatusCode}: {body}");
 
@@ -372,6 +386,10 @@ public sealed class SytabexApiClient : IDisposable
             }
 
             return MapErrorResponse(response, body);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {

@@ -231,7 +231,7 @@ public sealed class IndicatorJobTests
     }
 
     [Fact]
-    public async Task Retry_worker_resends_a_failed_execution_once_its_backoff_has_elapsed()
+    public async Task Retry_worker_resends_a_failed_or_unauthorized_execution_once_its_backoff_has_elapsed()
     {
         // Nothing listens on the port until the journal starts there.
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -264,6 +264,13 @@ public sealed class IndicatorJobTests
         await Tick(() => true);
         Assert.Empty(server.Lines);
 
+        // A rejected key keeps the execution queued, and a new key applies after the first sends.
+        client.Configure(url + "/api/v2", "bad-key");
+        item.NextAttemptUtc = DateTime.UtcNow;
+        await Tick(() => item.AttemptCount == 2);
+        Assert.Equal(1, queue.Count);
+
+        client.Configure(url + "/api/v2", "key-1");
         item.NextAttemptUtc = DateTime.UtcNow;
         await Tick(() => queue.Count == 0);
         Assert.Equal("T-1", tradeId);
