@@ -220,7 +220,7 @@ namespace Sytabex
         public bool DailyLimitEnabled
         {
             get => _dailyLimitEnabled;
-            set => SetProperty(ref _dailyLimitEnabled, value, RebuildDailyLimitMonitor, null, nameof(DailyLimitEnabled));
+            set => SetProperty(ref _dailyLimitEnabled, value, OnDailyLimitSettingChanged, null, nameof(DailyLimitEnabled));
         }
 
         [Display(ResourceType = typeof(SytabexStrings), Name = "DailyProfitLimit", Description = "DailyProfitLimitDescription", GroupName = "GroupRisk", Order = 62)]
@@ -228,7 +228,7 @@ namespace Sytabex
         public decimal ProfitWarningLimit
         {
             get => _dailyProfitLimit;
-            set => SetProperty(ref _dailyProfitLimit, NormalizeRiskLimit(value), RebuildDailyLimitMonitor, null, nameof(ProfitWarningLimit));
+            set => SetProperty(ref _dailyProfitLimit, NormalizeRiskLimit(value), OnDailyLimitSettingChanged, null, nameof(ProfitWarningLimit));
         }
 
         [Display(ResourceType = typeof(SytabexStrings), Name = "DailyLossLimit", Description = "DailyLossLimitDescription", GroupName = "GroupRisk", Order = 64)]
@@ -236,7 +236,7 @@ namespace Sytabex
         public decimal LossWarningLimit
         {
             get => _dailyLossLimit;
-            set => SetProperty(ref _dailyLossLimit, NormalizeRiskLimit(value), RebuildDailyLimitMonitor, null, nameof(LossWarningLimit));
+            set => SetProperty(ref _dailyLossLimit, NormalizeRiskLimit(value), OnDailyLimitSettingChanged, null, nameof(LossWarningLimit));
         }
 
         [Display(ResourceType = typeof(SytabexStrings), Name = "DailyLimitScope", Description = "DailyLimitScopeDescription", GroupName = "GroupRisk", Order = 66)]
@@ -2139,6 +2139,12 @@ namespace Sytabex
                 else
                 {
                     SyncAccountSelectionFromAccountId();
+                    // An account ID outside the discovered list fails validation, so the transport
+                    // restarts to show the config error instead of dropping fills while connected.
+                    if (!string.IsNullOrWhiteSpace(AccountId) && ResolveDiscoveredAccount(AccountId) is null)
+                    {
+                        RestartTransportForConnectionSetting();
+                    }
                 }
 
                 LoggerHelper.LogInfo(
@@ -2489,6 +2495,16 @@ namespace Sytabex
             {
                 LoggerHelper.LogInfo(this, "Sytabex debug mode enabled. Log file: {0}", _debugLogger.LogPath);
             }
+        }
+
+        /// <summary>
+        /// These settings also take part in ValidateSettings, so the transport restarts to show or
+        /// clear the config error that gates syncing.
+        /// </summary>
+        private void OnDailyLimitSettingChanged()
+        {
+            RebuildDailyLimitMonitor();
+            RestartTransportForConnectionSetting();
         }
 
         private void RebuildDailyLimitMonitor()

@@ -63,6 +63,10 @@ public sealed class IndicatorJobTests
 
         host.Set("AccountId", "J-9");
         Assert.Contains("Configuration error", host.Render());
+
+        // Typed before discovery ends, it becomes the same error once the list arrives.
+        await using var early = await Start(("ApiKey", "key-2"), ("AccountId", "J-9"));
+        await early.WaitUntil(() => early.Render().Contains("Configuration error"));
     }
 
     [Fact]
@@ -146,11 +150,15 @@ public sealed class IndicatorJobTests
     public async Task A_stop_is_sent_active_after_its_fill_and_canceled_when_the_position_goes_flat()
     {
         await using var host = await Start(("ApiKey", "key-1"), ("AccountId", "J-1"));
-        await host.WaitUntil(() => host.Render().Contains(Connected));
+        // The start's own history pass ends first, so it cannot take the position change's request.
+        var scopeKey = ((SyncScopeSnapshot)host.Field("_currentScope")!).ScopeKey;
+        await host.WaitUntil(() => host.Render().Contains(Connected) && host.Store!.GetExecutionCheckpoint(scopeKey) is not null);
 
         // The fill reaches the history only; the position change finds it there, so the stop is
         // queued while its fill is still unsent.
         host.Fill("ES", OrderDirections.Buy, 5001m, live: false);
+        // A moment passes, as it does for a broker, so the fill lies before the history pass's end.
+        await Task.Delay(20);
         host.Position("ES", 1m);
         host.PlaceStop("SL-1", 4990m);
         await host.WaitUntil(() => host.Count("T-1 SL-1 active stop sell 1 price= trigger=4990") == 1);
@@ -171,6 +179,12 @@ public sealed class IndicatorJobTests
 
         host.Position("ES", 0m, -600m);
         Assert.True(Warned());
+
+        // Warnings on with no limit left block syncing, and the panel says so until a limit is set.
+        host.Set("LossWarningLimit", 0m);
+        Assert.Contains("Configuration error", host.Render());
+        host.Set("LossWarningLimit", 500m);
+        await host.WaitUntil(() => host.Render().Contains(Connected));
     }
 
     [Fact]
@@ -231,7 +245,7 @@ public sealed class IndicatorJobTests
     }
 
     [Fact]
-    public async Task Retry_worker_resends_a_failed_or_unauthorized_execution_once_its_backoff_has_elapsed()
+    public async Task Retry_worker_resends_a_failed_execution_once_its_backoff_has_elapsed()
     {
         // Nothing listens on the port until the journal starts there.
         var listener = new TcpListener(IPAddress.Loopback, 0);
