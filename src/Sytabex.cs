@@ -2052,7 +2052,7 @@ namespace Sytabex
 
         private void SetAccountSelectionValue(string value)
         {
-            SetProperty(ref _accountSelection, value, null, null, nameof(AccountSelection));
+            _accountSelection = value;
             // The change notification is marshalled to the GUI thread because discovery completes
             // on a worker thread.
             DoActionInGuiThread(() => RaisePropertyChanged(nameof(AccountSelection)));
