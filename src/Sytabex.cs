@@ -173,7 +173,7 @@ namespace Sytabex
 
         [Display(ResourceType = typeof(SytabexStrings), Name = "IndicatorVersion", GroupName = "GroupAdvanced", Order = 230)]
         [ReadOnly(true)]
-        public string IndicatorVersion => "2.8";
+        public string IndicatorVersion => Core.IndicatorVersion.DisplayVersion;
 
         [Display(ResourceType = typeof(SytabexStrings), Name = "ResetLocalState", Description = "ResetLocalStateDescription", GroupName = "GroupAdvanced", Order = 240)]
         public bool ResetLocalState
@@ -1580,7 +1580,7 @@ namespace Sytabex
         {
             return new ApiAccountSummary
             {
-                Id = "__auto__",
+                Id = AccountRouting.AutoSentinel,
                 Name = SytabexStrings.AccountSelectionAutomatic,
                 Currency = null
             };
@@ -1916,7 +1916,7 @@ namespace Sytabex
             var normalized = value?.Trim() ?? string.Empty;
             // The placeholder item shown when no accounts exist is treated as clearing the
             // selection, never as an account ID.
-            if (string.Equals(normalized, "__sytabex_no_accounts__", StringComparison.Ordinal))
+            if (string.Equals(normalized, AccountSelectionOptions.UnavailableSentinel, StringComparison.Ordinal))
             {
                 SetAccountSelectionValue(string.Empty);
                 return;
@@ -2263,12 +2263,12 @@ namespace Sytabex
                 _screenshotUploadMode = MapLegacyScreenshotScope(_legacyScreenshotScope);
             }
 
-            if (_configVersion >= 4)
+            if (_configVersion >= Core.IndicatorVersion.CurrentConfigVersion)
             {
                 return;
             }
 
-            _configVersion = 4;
+            _configVersion = Core.IndicatorVersion.CurrentConfigVersion;
         }
 
         private static ScreenshotUploadMode MapLegacyScreenshotScope(ScreenshotScope scope)

@@ -129,8 +129,8 @@ internal static class StatePathResolver
     internal static string NormalizeAccountId(string accountId)
     {
         var normalized = (accountId ?? string.Empty).Trim();
-        // Every id that AccountRouting treats as auto collapses to one "__auto__" key, so they
+        // Every id that AccountRouting treats as auto collapses to one AutoSentinel key, so they
         // share a single scoped state file.
-        return AccountRouting.IsAuto(normalized) ? "__auto__" : normalized;
+        return AccountRouting.IsAuto(normalized) ? AccountRouting.AutoSentinel : normalized;
     }
 }
