@@ -2956,14 +2956,14 @@ namespace Sytabex
 
         private bool IsRecognizedProtectiveOrder(Order order)
         {
-            var stopLoss = false;
+            var atasRecognized = false;
             if (TradingManager is not null)
             {
                 try
                 {
-                    // Platform classification errors are logged and treated as not stop-loss, so
+                    // Platform classification errors are logged and treated as not recognized, so
                     // the session-based fallbacks below still apply.
-                    stopLoss = TradingManager.IsStopLossOrder(order) || TradingManager.IsTakeProfitOrder(order);
+                    atasRecognized = TradingManager.IsStopLossOrder(order) || TradingManager.IsTakeProfitOrder(order);
                 }
                 catch (Exception ex)
                 {
@@ -2998,12 +2998,12 @@ namespace Sytabex
                 }
             }
 
-            var recognized = ProtectiveOrderClassifier.IsRecognized(order, stopLoss, exactSession, openSessions);
-            if (!stopLoss && recognized && exactSession is not null)
+            var recognized = ProtectiveOrderClassifier.IsRecognized(order, atasRecognized, exactSession, openSessions);
+            if (!atasRecognized && recognized && exactSession is not null)
             {
                 DebugLog($"Protective order classified via session-direction fallback: {DescribeOrder(order)} signedQty={exactSession.SignedQuantity}");
             }
-            else if (!stopLoss && recognized && openSessions is not null && openSessions.Count > 0)
+            else if (!atasRecognized && recognized && openSessions is not null && openSessions.Count > 0)
             {
                 DebugLog($"Protective order classified via open-session fallback: {DescribeOrder(order)} sessions={openSessions.Count}");
             }

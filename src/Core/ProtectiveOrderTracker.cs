@@ -331,7 +331,7 @@ internal sealed class ProtectiveOrderTracker
         if (string.IsNullOrWhiteSpace(canonicalSecurity))
             return false;
 
-        var rawSymbol = string.IsNullOrWhiteSpace(order.Security?.Instrument)
+        var instrument = string.IsNullOrWhiteSpace(order.Security?.Instrument)
             ? null
             : order.Security!.Instrument;
 
@@ -366,7 +366,7 @@ internal sealed class ProtectiveOrderTracker
             levelId,
             ResolveExternalOrderId(order),
             canonicalSecurity,
-            rawSymbol,
+            instrument,
             order.Direction == ATAS.DataFeedsCore.OrderDirections.Buy ? "buy" : "sell",
             orderType,
             price,

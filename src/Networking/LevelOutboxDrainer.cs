@@ -128,23 +128,23 @@ internal sealed class LevelOutboxDrainer
             case SendResult.NoOpenTrade:
                 // Events older than the TTL are dropped; the rest keep waiting
                 // for the execution sync.
-                var planOnlyIds = batch
+                var noOpenTradeExpiredIds = batch
                     .Where(item => DateTimeOffset.UtcNow - DateTimeOffset.FromUnixTimeMilliseconds(item.ObservedAtUtcMs) >= NoOpenTradeTtl)
                     .Select(item => item.EventId)
                     .ToList();
-                if (planOnlyIds.Count > 0)
+                if (noOpenTradeExpiredIds.Count > 0)
                 {
-                    _stateStore.DeleteLevelEvents(planOnlyIds);
-                    _logWarn?.Invoke($"Dropping deferred level events after NoOpenTrade TTL: {string.Join(", ", planOnlyIds)}");
+                    _stateStore.DeleteLevelEvents(noOpenTradeExpiredIds);
+                    _logWarn?.Invoke($"Dropping deferred level events after NoOpenTrade TTL: {string.Join(", ", noOpenTradeExpiredIds)}");
                 }
 
                 // Ids are compared ordinally here, while the batch was grouped by account
                 // case-insensitively; the two rules apply to different fields.
-                var idleRetryIds = eventIds.Except(planOnlyIds, StringComparer.Ordinal).ToList();
+                var noOpenTradeRetryIds = eventIds.Except(noOpenTradeExpiredIds, StringComparer.Ordinal).ToList();
                 // The attempt count is set to 1 instead of incremented, so waiting events keep a
                 // short backoff.
-                if (idleRetryIds.Count > 0)
-                    _stateStore.RequeueLevelEvents(idleRetryIds, 1, retryAt, errorMessage ?? "Waiting for execution sync");
+                if (noOpenTradeRetryIds.Count > 0)
+                    _stateStore.RequeueLevelEvents(noOpenTradeRetryIds, 1, retryAt, errorMessage ?? "Waiting for execution sync");
                 break;
 
             // Ambiguous matches get a longer TTL of one hour before they are dropped.

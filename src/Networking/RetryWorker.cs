@@ -69,17 +69,17 @@ public sealed class RetryWorker
 
         // The item has already been taken out of the queue by this point, so any path in
         // HandleResult that does not re-enqueue it drops it for good.
-        var result = await _client.SendExecutionAsync(item.PayloadJson);
+        var response = await _client.SendExecutionAsync(item.PayloadJson);
 
-        if (result.Result is SendResult.Created or SendResult.Duplicate &&
-            !string.IsNullOrWhiteSpace(result.PrimaryTradeId))
+        if (response.Result is SendResult.Created or SendResult.Duplicate &&
+            !string.IsNullOrWhiteSpace(response.PrimaryTradeId))
         {
             // Fires for duplicates too, so a resend of an execution the service already holds
             // still links its payload to the trade id.
-            _onExecutionAccepted?.Invoke(item.PayloadJson, result.PrimaryTradeId!);
+            _onExecutionAccepted?.Invoke(item.PayloadJson, response.PrimaryTradeId!);
         }
 
-        HandleResult(result.Result, result.ErrorMessage, item);
+        HandleResult(response.Result, response.ErrorMessage, item);
         _status.UpdateQueueDepth(_queue.Count);
     }
 

@@ -309,16 +309,16 @@ public sealed class SytabexApiClient : IDisposable
 
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
-                var ok = JsonSerializer.Deserialize<ScreenshotUploadUrlResponse>(body, ApiJson.Options);
+                var parsed = JsonSerializer.Deserialize<ScreenshotUploadUrlResponse>(body, ApiJson.Options);
                 // All three lease fields must be present, because the upload and the record call
                 // both need them; a partial 200 becomes a retryable server error.
-                if (ok is not null &&
-                    ok.Ok &&
-                    !string.IsNullOrWhiteSpace(ok.UploadUrl) &&
-                    !string.IsNullOrWhiteSpace(ok.BlobPath) &&
-                    !string.IsNullOrWhiteSpace(ok.UploadId))
+                if (parsed is not null &&
+                    parsed.Ok &&
+                    !string.IsNullOrWhiteSpace(parsed.UploadUrl) &&
+                    !string.IsNullOrWhiteSpace(parsed.BlobPath) &&
+                    !string.IsNullOrWhiteSpace(parsed.UploadId))
                 {
-                    return (new ScreenshotUploadLease(ok.UploadUrl, ok.BlobPath, ok.UploadId), SendResult.Created, null);
+                    return (new ScreenshotUploadLease(parsed.UploadUrl, parsed.BlobPath, parsed.UploadId), SendResult.Created, null);
                 }
 
                 return (null, SendResult.ServerError, "Unexpected 200 response");
@@ -378,8 +378,8 @@ public sealed class SytabexApiClient : IDisposable
 
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
-                var ok = JsonSerializer.Deserialize<RecordScreenshotResponse>(body, ApiJson.Options);
-                if (ok is not null && ok.Ok == true)
+                var parsed = JsonSerializer.Deserialize<RecordScreenshotResponse>(body, ApiJson.Options);
+                if (parsed is not null && parsed.Ok == true)
                     return (SendResult.Created, null);
 
                 return (SendResult.ServerError, "Unexpected 200 response");
@@ -414,37 +414,37 @@ public sealed class SytabexApiClient : IDisposable
         // ServerError.
         if (response.StatusCode == System.Net.HttpStatusCode.OK)
         {
-            var ok = JsonSerializer.Deserialize<ExecutionApiResponse>(body, ApiJson.Options);
-            if (ok is not null && ok.Ok == true)
+            var parsed = JsonSerializer.Deserialize<ExecutionApiResponse>(body, ApiJson.Options);
+            if (parsed is not null && parsed.Ok == true)
             {
                 // Status strings are matched exactly and with case; an unknown status is a
                 // retryable server error rather than a silent success.
-                return ok.Status switch
+                return parsed.Status switch
                 {
                     "created" => new ExecutionAcceptedResponse
                     {
                         Result = SendResult.Created,
-                        TradeId = ok.TradeId,
-                        Effect = ok.Effect,
-                        ClosedTradeId = ok.ClosedTradeId,
-                        ClosedExecutionId = ok.ClosedExecutionId,
-                        OpenedTradeId = ok.OpenedTradeId,
-                        OpenedExecutionId = ok.OpenedExecutionId,
+                        TradeId = parsed.TradeId,
+                        Effect = parsed.Effect,
+                        ClosedTradeId = parsed.ClosedTradeId,
+                        ClosedExecutionId = parsed.ClosedExecutionId,
+                        OpenedTradeId = parsed.OpenedTradeId,
+                        OpenedExecutionId = parsed.OpenedExecutionId,
                     },
                     "duplicate" => new ExecutionAcceptedResponse
                     {
                         Result = SendResult.Duplicate,
-                        TradeId = ok.TradeId,
-                        Effect = ok.Effect,
-                        ClosedTradeId = ok.ClosedTradeId,
-                        ClosedExecutionId = ok.ClosedExecutionId,
-                        OpenedTradeId = ok.OpenedTradeId,
-                        OpenedExecutionId = ok.OpenedExecutionId,
+                        TradeId = parsed.TradeId,
+                        Effect = parsed.Effect,
+                        ClosedTradeId = parsed.ClosedTradeId,
+                        ClosedExecutionId = parsed.ClosedExecutionId,
+                        OpenedTradeId = parsed.OpenedTradeId,
+                        OpenedExecutionId = parsed.OpenedExecutionId,
                     },
                     _ => new ExecutionAcceptedResponse
                     {
                         Result = SendResult.ServerError,
-                        ErrorMessage = "Unknown status: " + ok.Status,
+                        ErrorMessage = "Unknown status: " + parsed.Status,
                     },
                 };
             }
@@ -464,19 +464,19 @@ public sealed class SytabexApiClient : IDisposable
     {
         if (response.StatusCode == System.Net.HttpStatusCode.OK)
         {
-            var ok = JsonSerializer.Deserialize<LevelsApiResponse>(body, ApiJson.Options);
-            if (ok is not null && ok.Ok == true)
+            var parsed = JsonSerializer.Deserialize<LevelsApiResponse>(body, ApiJson.Options);
+            if (parsed is not null && parsed.Ok == true)
             {
                 // Levels have their own outcome set. Only "synced" maps to Created; "unchanged",
                 // "no_open_trade" and "ambiguous_trade" each map to their own SendResult with no
                 // error message.
-                return ok.Status switch
+                return parsed.Status switch
                 {
                     "synced" => (SendResult.Created, null),
                     "unchanged" => (SendResult.Unchanged, null),
                     "no_open_trade" => (SendResult.NoOpenTrade, null),
                     "ambiguous_trade" => (SendResult.AmbiguousTrade, null),
-                    _ => (SendResult.ServerError, "Unknown status: " + ok.Status),
+                    _ => (SendResult.ServerError, "Unknown status: " + parsed.Status),
                 };
             }
             return (SendResult.ServerError, "Unexpected 200 response");
