@@ -1179,10 +1179,9 @@ namespace Sytabex
             {
                 // Chart-only scope loads projections per chart symbol; other scopes load every
                 // projection for the account.
-                var chartProjections = _currentScope.ChartScopeSymbols
+                projections = _currentScope.ChartScopeSymbols
                     .SelectMany(symbol => _stateStore.GetOrderProjections(_currentScope.SelectedPortfolioAccountId!, symbol))
                     .ToList();
-                projections = chartProjections;
             }
 
             _orderTracker.SeedFromProjection(projections);

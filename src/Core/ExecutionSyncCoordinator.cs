@@ -326,8 +326,7 @@ internal sealed class ExecutionSyncCoordinator
                 continue;
             }
 
-            var trade = item.Trade;
-            var result = IngestTrade(trade, scope, ingestionMode, allowPostAcceptSideEffects);
+            var result = IngestTrade(item.Trade, scope, ingestionMode, allowPostAcceptSideEffects);
             switch (result)
             {
                 case ExecutionIngestResult.Inserted:

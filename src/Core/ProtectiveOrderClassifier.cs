@@ -45,7 +45,6 @@ internal static class ProtectiveOrderClassifier
 
     private static bool IsSupportedProtectiveType(OrderTypes type)
     {
-        return type == OrderTypes.Limit ||
-               type is OrderTypes.Stop or OrderTypes.StopLimit;
+        return type is OrderTypes.Limit or OrderTypes.Stop or OrderTypes.StopLimit;
     }
 }

@@ -116,8 +116,6 @@ internal sealed class StatusHudRenderer : IDisposable
         // The last error text is shown only while connecting or after a network error, so a stale
         // message does not sit under a connected state.
         var showTransportDetails = snapshot.State is StatusState.Initializing or StatusState.NetworkError;
-        // Computed but not read by any branch below.
-        var showOperationalDropNote = snapshot.DroppedCount > 0;
         var showSetupGuidance = snapshot.State == StatusState.SetupRequired;
         var showDetailedStats = style == HudStyle.Detailed;
 
@@ -144,17 +142,14 @@ internal sealed class StatusHudRenderer : IDisposable
         });
 
         // Line 1: Dot + state label (dot color changes per state)
+        lines.Add(new HudLine
         {
-            var dotColor = GetDotColor(snapshot.State);
-            lines.Add(new HudLine
-            {
-                Text = stateLabel,
-                Font = LabelFont,
-                Color = TextColor,
-                DotColor = dotColor,
-                Height = 14
-            });
-        }
+            Text = stateLabel,
+            Font = LabelFont,
+            Color = TextColor,
+            DotColor = GetDotColor(snapshot.State),
+            Height = 14
+        });
 
         // Setup guidance lines
         if (showSetupGuidance)
@@ -377,7 +372,7 @@ internal sealed class StatusHudRenderer : IDisposable
         StatusState.Connected => ConnectedColor,
         StatusState.Initializing => WarningColor,
         StatusState.NetworkError => WarningColor,
-    StatusState.SetupRequired => WarningColor,
+        StatusState.SetupRequired => WarningColor,
         StatusState.ConfigError => ErrorColor,
         StatusState.AuthError => ErrorColor,
         StatusState.Disabled => DisabledColor,
