@@ -1,6 +1,6 @@
+using ATAS.DataFeedsCore;
 using Sytabex.Networking;
 using Sytabex.Persistence;
-using UpstreamOrder = ATAS.DataFeedsCore.Order;
 
 namespace Sytabex.Core;
 
@@ -57,7 +57,7 @@ internal sealed class ProtectiveOrderTracker
         }
     }
 
-    public bool HasTrackedOrder(UpstreamOrder order)
+    public bool HasTrackedOrder(Order order)
     {
         var levelId = ResolveLevelId(order);
         return !string.IsNullOrWhiteSpace(levelId) && _active.ContainsKey(levelId);
@@ -87,7 +87,7 @@ internal sealed class ProtectiveOrderTracker
     /// Seeding from a snapshot runs the normal reconcile, so every order new to the cache is
     /// emitted as "active".
     /// </summary>
-    public List<LevelEventData> SeedFromSnapshot(IEnumerable<UpstreamOrder> orders)
+    public List<LevelEventData> SeedFromSnapshot(IEnumerable<Order> orders)
     {
         return ReconcileSnapshot(orders);
     }
@@ -97,7 +97,7 @@ internal sealed class ProtectiveOrderTracker
     /// and canceled events for levels missing too long. An empty snapshot counts a miss for every
     /// cached level.
     /// </summary>
-    public List<LevelEventData> ReconcileSnapshot(IEnumerable<UpstreamOrder> orders)
+    public List<LevelEventData> ReconcileSnapshot(IEnumerable<Order> orders)
     {
         var events = new List<LevelEventData>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -175,7 +175,7 @@ internal sealed class ProtectiveOrderTracker
     /// Handles a live order update. A working order is upserted as "active". A non-working one
     /// closes its cached level with "canceled" or "filled".
     /// </summary>
-    public List<LevelEventData> OnOrderChanged(UpstreamOrder order)
+    public List<LevelEventData> OnOrderChanged(Order order)
     {
         var events = new List<LevelEventData>();
         _debugLog?.Invoke("Tracker order event received: " + DescribeOrder(order));
@@ -251,7 +251,7 @@ internal sealed class ProtectiveOrderTracker
     /// A removal closes a cached level in the same way as a non-working update. A removal without a
     /// terminal status drops the level silently.
     /// </summary>
-    public List<LevelEventData> OnOrderRemoved(UpstreamOrder order)
+    public List<LevelEventData> OnOrderRemoved(Order order)
     {
         var events = new List<LevelEventData>();
         _debugLog?.Invoke("Tracker order removed event received: " + DescribeOrder(order));
@@ -315,7 +315,7 @@ internal sealed class ProtectiveOrderTracker
         return events;
     }
 
-    private static bool TryBuildTrackedOrder(UpstreamOrder order, out TrackedOrder tracked)
+    private static bool TryBuildTrackedOrder(Order order, out TrackedOrder tracked)
     {
         tracked = null!;
 
@@ -337,13 +337,13 @@ internal sealed class ProtectiveOrderTracker
 
         // A price is kept only for plain limits. Stop and stop-limit orders keep only the trigger
         // price.
-        var price = order.Type != ATAS.DataFeedsCore.OrderTypes.Limit
+        var price = order.Type != OrderTypes.Limit
             ? null
             : (decimal?)order.Price;
 
         var triggerPrice = order.Type is
-            ATAS.DataFeedsCore.OrderTypes.StopLimit or
-            ATAS.DataFeedsCore.OrderTypes.Stop
+            OrderTypes.StopLimit or
+            OrderTypes.Stop
             ? (decimal?)order.TriggerPrice
             : null;
 
@@ -353,9 +353,9 @@ internal sealed class ProtectiveOrderTracker
         var quantity = order.Unfilled > 0 ? order.Unfilled : order.QuantityToFill;
         var orderType = order.Type switch
         {
-            ATAS.DataFeedsCore.OrderTypes.Limit => "limit",
-            ATAS.DataFeedsCore.OrderTypes.Stop => "stop",
-            ATAS.DataFeedsCore.OrderTypes.StopLimit => "stopLimit",
+            OrderTypes.Limit => "limit",
+            OrderTypes.Stop => "stop",
+            OrderTypes.StopLimit => "stopLimit",
             _ => "",
         };
         // The fingerprint covers only the fields that define the level, not the id or time. Equal
@@ -367,7 +367,7 @@ internal sealed class ProtectiveOrderTracker
             ResolveExternalOrderId(order),
             canonicalSecurity,
             instrument,
-            order.Direction == ATAS.DataFeedsCore.OrderDirections.Buy ? "buy" : "sell",
+            order.Direction == OrderDirections.Buy ? "buy" : "sell",
             orderType,
             price,
             triggerPrice,
@@ -400,7 +400,7 @@ internal sealed class ProtectiveOrderTracker
         };
     }
 
-    private static long ResolveOccurredAt(UpstreamOrder order)
+    private static long ResolveOccurredAt(Order order)
     {
         // An unset order time falls back to the current UTC time in Unix milliseconds.
         if (order.Time != default)
@@ -409,35 +409,35 @@ internal sealed class ProtectiveOrderTracker
         return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     }
 
-    private static bool IsSupportedOrderType(ATAS.DataFeedsCore.OrderTypes type)
+    private static bool IsSupportedOrderType(OrderTypes type)
     {
-        return type is ATAS.DataFeedsCore.OrderTypes.Limit or
-            ATAS.DataFeedsCore.OrderTypes.Stop or
-            ATAS.DataFeedsCore.OrderTypes.StopLimit;
+        return type is OrderTypes.Limit or
+            OrderTypes.Stop or
+            OrderTypes.StopLimit;
     }
 
-    internal static bool IsWorkingOrderForTracking(UpstreamOrder order)
+    internal static bool IsWorkingOrderForTracking(Order order)
     {
         // PartlyFilled counts as working even when State is not Active, so partial fills keep the
         // level tracked instead of closing it.
-        var status = ATAS.DataFeedsCore.Extensions.Status(order);
-        return order.State == ATAS.DataFeedsCore.OrderStates.Active ||
-            status == ATAS.DataFeedsCore.OrderStatus.PartlyFilled;
+        var status = Extensions.Status(order);
+        return order.State == OrderStates.Active ||
+            status == OrderStatus.PartlyFilled;
     }
 
-    private static bool TryResolveTerminalStatus(UpstreamOrder order, out string status)
+    private static bool TryResolveTerminalStatus(Order order, out string status)
     {
-        var orderStatus = ATAS.DataFeedsCore.Extensions.Status(order);
+        var orderStatus = Extensions.Status(order);
 
         // Cancellation is checked before fill, so an order flagged both canceled and filled
         // reports "canceled".
-        if (order.Canceled || orderStatus == ATAS.DataFeedsCore.OrderStatus.Cancelled)
+        if (order.Canceled || orderStatus == OrderStatus.Cancelled)
         {
             status = "canceled";
             return true;
         }
 
-        if (orderStatus == ATAS.DataFeedsCore.OrderStatus.Filled)
+        if (orderStatus == OrderStatus.Filled)
         {
             status = "filled";
             return true;
@@ -451,7 +451,7 @@ internal sealed class ProtectiveOrderTracker
     /// Id is preferred, then ExtId, so a level keeps its id across updates. The last fallback is
     /// built from the order's fields, so a change to price or trigger gives a different id.
     /// </summary>
-    private static string ResolveLevelId(UpstreamOrder order)
+    private static string ResolveLevelId(Order order)
     {
         if (!string.IsNullOrWhiteSpace(order.Id))
             return order.Id;
@@ -465,7 +465,7 @@ internal sealed class ProtectiveOrderTracker
         return $"{fallbackSecurity}|{order.Direction}|{order.Type}|{order.TriggerPrice}|{order.Price}";
     }
 
-    private static string? ResolveExternalOrderId(UpstreamOrder order)
+    private static string? ResolveExternalOrderId(Order order)
     {
         if (!string.IsNullOrWhiteSpace(order.Id))
             return order.Id;
@@ -474,7 +474,7 @@ internal sealed class ProtectiveOrderTracker
         return null;
     }
 
-    private static string DescribeOrder(UpstreamOrder order)
+    private static string DescribeOrder(Order order)
     {
         var parts = new[]
         {
