@@ -1623,9 +1623,8 @@ namespace Sytabex
             var displays = _screenCaptureService.DetectDisplays();
             var selectedKeys = new HashSet<string>(ParseScreenshotDisplayKeys(_selectedScreenshotDisplayKeys), StringComparer.OrdinalIgnoreCase);
             var hasPersistedSelection = selectedKeys.Count > 0;
-            var visibleCount = _screenshotDisplaySlots.Length;
             var changed = false;
-            for (var i = 0; i < visibleCount; i++)
+            for (var i = 0; i < _screenshotDisplaySlots.Length; i++)
             {
                 var slot = _screenshotDisplaySlots[i];
                 // Slots beyond the detected displays are hidden and marked selected, so a display
@@ -2184,7 +2183,7 @@ namespace Sytabex
                 // accounts; an empty response leaves the list empty.
                 _availableAccounts = accounts.Count > 0
                     ? new List<ApiAccountSummary> { CreateAutoRoutingAccountItem() }.Concat(deduped).ToList()
-                    : deduped.ToList();
+                    : deduped;
             }
 
             RefreshAccountSelectionItemSources(GetAccountSelectionItems());
@@ -2700,7 +2699,7 @@ namespace Sytabex
         {
             // The scope label is shown only for chart scope and when it differs from the account
             // label.
-            var scope = snapshot.Scope == DailyLimitScope.Chart && !string.IsNullOrWhiteSpace(snapshot.ScopeLabel)
+            var scopeSuffix = snapshot.Scope == DailyLimitScope.Chart && !string.IsNullOrWhiteSpace(snapshot.ScopeLabel)
                 && snapshot.ScopeLabel != SytabexStrings.DailyLimitScopeAccount
                 ? " (" + snapshot.ScopeLabel + ")"
                 : string.Empty;
@@ -2708,8 +2707,8 @@ namespace Sytabex
 
             return snapshot.Breach switch
             {
-                DailyLimitBreach.Profit => string.Format(CultureInfo.CurrentCulture, SytabexStrings.DailyLimitProfitReached, scope, pnl, FormatAmount(snapshot.ProfitLimit)),
-                DailyLimitBreach.Loss => string.Format(CultureInfo.CurrentCulture, SytabexStrings.DailyLimitLossReached, scope, pnl, FormatAmount(snapshot.LossLimit)),
+                DailyLimitBreach.Profit => string.Format(CultureInfo.CurrentCulture, SytabexStrings.DailyLimitProfitReached, scopeSuffix, pnl, FormatAmount(snapshot.ProfitLimit)),
+                DailyLimitBreach.Loss => string.Format(CultureInfo.CurrentCulture, SytabexStrings.DailyLimitLossReached, scopeSuffix, pnl, FormatAmount(snapshot.LossLimit)),
                 _ => string.Empty
             };
         }
@@ -2865,7 +2864,7 @@ namespace Sytabex
             if (context is not null)
             {
                 // Only an active cross-trading context adds its display name as an alias symbol.
-                var isActive = TryReadBoolProperty(context, "IsCrossTradingActive");
+                var isActive = ReadBoolProperty(context, "IsCrossTradingActive");
                 if (isActive == true)
                 {
                     var displayName = ReadStringProperty(context, "CurrentCrossTradingDisplayName");
@@ -2900,7 +2899,7 @@ namespace Sytabex
                 : ReadObjectProperty(dataProvider, "CrossTradingContext");
         }
 
-        private static bool? TryReadBoolProperty(object instance, string name)
+        private static bool? ReadBoolProperty(object instance, string name)
         {
             try
             {
